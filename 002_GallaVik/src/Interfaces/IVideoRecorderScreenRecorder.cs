@@ -1,0 +1,28 @@
+namespace GallaVik.Interfaces
+{
+    public enum VideoRecorderEventType
+    {
+        VideoRecordingStarted,
+        VideoRecordingStopped,
+        Shutdown,
+        VideoRecordingError
+    }
+
+    /// <summary>
+    /// Carried to subscribers; OutputFileName is empty for Shutdown and for start exceptions.
+    /// </summary>
+    public class VideoRecorderEventArgs
+    {
+        public VideoRecorderEventType EventType { get; set; }
+        public string Message { get; set; }
+
+        public string OutputFileName { get; set; }
+
+        public VideoRecorderEventArgs(VideoRecorderEventType aType, string aMessage, string aOutputFileName)
+        {
+            EventType = aType;
+            Message = aMessage;
+            OutputFileName = aOutputFileName;
+        }
+    }
+}
