@@ -14,8 +14,9 @@ namespace GallaVik.Interfaces
         AudioRecordingError,
         MuxStarted,
         MuxStopped,
-        MuxError
-
+        MuxError,
+        AudioRecorderDebugMessage,
+        VideoRecorderDebugMessage
     }
 
     public delegate void AudioVideoRecorderEventHandler(object sender, AudioVideoRecorderEventArgs args);

@@ -1,23 +1,6 @@
 namespace GallaVik.Interfaces
 {
     /// <summary>
-    /// Shared event set for combined audio and video recording, including debug messages from
-    /// either side.
-    /// </summary>
-    public enum AudioVideoRecorderEventType
-    {
-        AudioRecordingStarted,
-        AudioRecordingStopped,
-        VideoRecordingStarted,
-        VideoRecordingStopped,
-        Shutdown,
-        AudioRecordingError,
-        VideoRecordingError,
-        AudioRecorderDebugMessage,
-        VideoRecorderDebugMessage
-    }
-
-    /// <summary>
     /// OutputFileName names the file the event concerns and may be empty when no file applies.
     /// </summary>
     public class AudioVideoRecorderEventArgs

@@ -1,13 +1,5 @@
 namespace GallaVik.Interfaces
 {
-    public enum VideoRecorderEventType
-    {
-        VideoRecordingStarted,
-        VideoRecordingStopped,
-        Shutdown,
-        VideoRecordingError
-    }
-
     /// <summary>
     /// Carried to subscribers; OutputFileName is empty for Shutdown and for start exceptions.
     /// </summary>

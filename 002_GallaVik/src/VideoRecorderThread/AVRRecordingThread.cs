@@ -318,7 +318,7 @@ namespace GallaVik.VideoRecorderThread
                     IVideoRecordingPipe pipe;
 
                     string sVideoOutput = "";
-                    if (_currentConfig.VideoOutputType == RecordingOutputType.WebM)
+                    if (_currentConfig.VideoOutputType == VideoRecordingOutputType.webm)
                     {
                         // On a platform that is neither Windows, Linux nor OSX the path stays
                         // empty.
@@ -402,7 +402,7 @@ namespace GallaVik.VideoRecorderThread
                                 pipeAudio = new VideoRecordingPipe_FileStream(sAudioOutput, _logger);
 
                             }
-                            else if (_currentConfig.AudioOutputType == AudioRecordingOutputType.Wave)
+                            else if (_currentConfig.AudioOutputType == AudioRecordingOutputType.Wav)
                             {
                                 if (RuntimeInformation.IsOSPlatform(OSPlatform.Windows))
                                     sAudioOutput = _currentConfig.AudioVideoOutputDirectory + "\\" + _currentConfig.AudioVideoOutputPrefix + "_" + DateTime.Now.ToString("yyyyMMdd_HHmmss") + ".wav";

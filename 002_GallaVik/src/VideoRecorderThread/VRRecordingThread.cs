@@ -283,7 +283,7 @@ namespace GallaVik.VideoRecorderThread
                     IVideoRecordingPipe pipe;
 
                     string VPXOutputFileName = "";
-                    if (_currentConfig.VideoOutputType == VideoOutputType.VPXEnc_Webm)
+                    if (_currentConfig.VideoOutputType == VideoRecordingOutputType.webm)
                     {
                         // WEBM Stream - encoded by the external VPX encoder process
 

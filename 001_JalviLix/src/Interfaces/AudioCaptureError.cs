@@ -1,0 +1,9 @@
+namespace EvnerexAudioRecorderCore.Interfaces
+{
+    public enum AudioCaptureError
+    {
+        None = 0,
+        DeviceNotFound,
+        FormatNotSupported
+    }
+}

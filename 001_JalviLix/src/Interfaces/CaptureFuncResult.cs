@@ -1,0 +1,7 @@
+namespace EvnerexAudioRecorderCore.Interfaces
+{
+    public enum CaptureFuncResult
+    {
+        CaptureOK
+    }
+}
