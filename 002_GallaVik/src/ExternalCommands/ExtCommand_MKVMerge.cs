@@ -38,9 +38,9 @@ namespace GallaVik.ExternalCommands
         }
 
         /// <summary>
-        /// Blocks until the merge process exits. Only exit code 0 counts as success and sets
-        /// ErrorMessage to nothing; a non-zero code is recorded in ErrorMessage. HadError is never
-        /// set here. Logger is used without a null check.
+        /// Blocks until the merge process exits. Only exit code 0 counts as success; a non-zero
+        /// code, or a process that cannot be started, is recorded in ErrorMessage and sets
+        /// HadError. Logger is used without a null check.
         /// </summary>
         public bool ExecuteCommand()
         {
@@ -81,6 +81,7 @@ namespace GallaVik.ExternalCommands
                     else
                     {
                         ErrorMessage = "Exit Code Error " + p.ExitCode.ToString();
+                        HadError = true;
                         Logger.Info("EXTCOMMAND(MKVMerge): Exit Failure - " + ErrorMessage);
                     }
                     p.Dispose();
@@ -92,6 +93,8 @@ namespace GallaVik.ExternalCommands
             catch (Exception E)
             {
                 Logger.Error("EXTCOMMAND(MKVMerge): Error opening stream", E);
+                ErrorMessage = E.Message;
+                HadError = true;
                 if (p != null) p.Dispose();
             }
             return false;

@@ -495,7 +495,7 @@ namespace GallaVik.VideoRecorderThread
 
             _logger.Info("Enter >> StopCurrentStream");
 
-            // With no video running this returns early, so audio-only state is never stopped here.
+            // Returns early only when neither video nor audio is running.
             if (_recordingVideoOn)
             {
                 try
@@ -515,7 +515,7 @@ namespace GallaVik.VideoRecorderThread
                     _logger.Error("VIDEO: Exception stopping current stream", exvid);
                 }
             }
-            else
+            else if (!_recordingAudioOn)
             {
                 return;
             }

@@ -179,9 +179,9 @@ namespace GallaVik.VideoRecorderThread
                 _ScreenRecordingThread.PostMessage(AVRRecordingThread.MSG_STOPRECORDING);
             }
 
-            // The stop is only queued, so this normally still returns true; it throws when the
-            // thread has been stopped and the worker is null.
-            return _ScreenRecordingThread.IsVideoRecording;
+            // The stop is only queued, so this normally still returns true; once the thread has
+            // been stopped it returns false.
+            return IsRecording;
         }
 
         public IAudioVideoRecorderConfig CreateConfiguration()
