@@ -1,6 +1,7 @@
 // Stand-in for the platform audio driver: the capture device is the 16-bit PCM WAV file named by
 // the environment variable AUDIO_STANDIN_WAV, played to the callback in real time.
 using System;
+using System.Runtime.InteropServices;
 using Concentus.Enums;
 using EvnerexAudioRecorderCore.Interfaces;
 
@@ -70,8 +71,7 @@ namespace EvnerexWindowsAudio
 
         public int Encode(byte[] pcm, int pcmLength, byte[] output, int maxOutputLength)
         {
-            short[] samples = new short[pcmLength / 2];
-            Buffer.BlockCopy(pcm, 0, samples, 0, samples.Length * 2);
+            ReadOnlySpan<short> samples = MemoryMarshal.Cast<byte, short>(new ReadOnlySpan<byte>(pcm, 0, pcmLength));
             return _encoder.Encode(samples, samples.Length / _channels, output, maxOutputLength);
         }
     }

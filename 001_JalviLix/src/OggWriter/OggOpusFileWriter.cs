@@ -104,7 +104,7 @@ namespace EvnerexAudioRecorderCore.OggWriter
             BitConverter.TryWriteBytes(new Span<byte>(page, 18, 4), _pageSequence++);
             page[26] = (byte)_segments.Count;
             _segments.CopyTo(page, 27);
-            _pageData.ToArray().CopyTo(page, 27 + _segments.Count);
+            Array.Copy(_pageData.GetBuffer(), 0, page, 27 + _segments.Count, _pageData.Length);
             BitConverter.TryWriteBytes(new Span<byte>(page, 22, 4), Crc(page));
 
             _output.Write(page, 0, page.Length);
