@@ -57,9 +57,7 @@ namespace GallaVik.Tests
             Assert.Equal(muxed, WaitFor(AudioVideoRecorderEventType.MuxStarted).OutputFileName);
             Assert.Equal(("[MUX] Mux Completed.", muxed), (muxStopped.Message, muxStopped.OutputFileName));
             Assert.Equal(new[] { muxed }, Directory.GetFiles(config.AudioVideoOutputDirectory));
-            var (json, _) = TestFiles.Run("mkvmerge", "-J \"" + muxed + "\"");
-            Assert.Contains("\"codec\": \"VP8\"", json);
-            Assert.Contains("\"codec\": \"Opus\"", json);
+            TestFiles.AssertVp8AndOpusTracks(muxed);
         }
 
         [Fact]

@@ -29,9 +29,7 @@ namespace GallaVik.Tests
             var merge = new ExtCommand_MKVMerge("mkvmerge", video, audio, output, logger);
             Assert.True(merge.ExecuteCommand());
             Assert.False(merge.HadError);
-            var (json, _) = TestFiles.Run("mkvmerge", "-J \"" + output + "\"");
-            Assert.Contains("\"codec\": \"VP8\"", json);
-            Assert.Contains("\"codec\": \"Opus\"", json);
+            TestFiles.AssertVp8AndOpusTracks(output);
 
             var failing = new ExtCommand_MKVMerge("mkvmerge", video, Path.Combine(dir, "missing.opus"), Path.Combine(dir, "failed.webm"), logger);
             Assert.False(failing.ExecuteCommand());

@@ -65,8 +65,6 @@ namespace GallaVik.Tests
                 }
             }
         }
-
-        public List<T> All { get { lock (_events) return _events.ToList(); } }
     }
 
     public record OggPage(byte HeaderType, long Granule, int Serial, int Sequence, bool CrcOk, List<byte[]> Packets);
@@ -134,12 +132,16 @@ namespace GallaVik.Tests
             return path;
         }
 
-        public static (string stdout, int exitCode) Run(string program, string args)
+        /// <summary>
+        /// Checks with mkvmerge -J that a file holds a VP8 and an Opus track.
+        /// </summary>
+        public static void AssertVp8AndOpusTracks(string path)
         {
-            using var p = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(program, args) { RedirectStandardOutput = true });
-            string output = p.StandardOutput.ReadToEnd();
+            using var p = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("mkvmerge", "-J \"" + path + "\"") { RedirectStandardOutput = true });
+            string json = p.StandardOutput.ReadToEnd();
             p.WaitForExit();
-            return (output, p.ExitCode);
+            Assert.Contains("\"codec\": \"VP8\"", json);
+            Assert.Contains("\"codec\": \"Opus\"", json);
         }
     }
 }
