@@ -61,6 +61,25 @@ namespace GallaVik.Tests
         }
 
         [Fact]
+        public void AFailedMuxRaisesMuxErrorAndKeepsBothInputs()
+        {
+            using var recorder = Create(withDevice: true);
+            IAudioVideoRecorderConfig config = Config(recorder, VideoRecordingOutputType.webm);
+            config.MUXFilePath = Path.Combine(_dir, "no-mkvmerge");
+            recorder.StartAudioVideoRecording(config);
+            string video = WaitFor(AudioVideoRecorderEventType.VideoRecordingStarted).OutputFileName;
+            string audio = WaitFor(AudioVideoRecorderEventType.AudioRecordingStarted).OutputFileName;
+            Thread.Sleep(1500);
+            recorder.StopAudioVideoRecording();
+            var muxError = _events.WaitFor(e => e.EventType == AudioVideoRecorderEventType.MuxError, 60000);
+
+            string muxed = Path.Combine(config.AudioVideoOutputDirectory, "AV_" + Path.GetFileName(video));
+            Assert.Equal(muxed, WaitFor(AudioVideoRecorderEventType.MuxStarted).OutputFileName);
+            Assert.Equal(muxed, muxError.OutputFileName);
+            Assert.Equal(new[] { audio, video }.Order(), Directory.GetFiles(config.AudioVideoOutputDirectory).Order());
+        }
+
+        [Fact]
         public void WithoutACaptureDeviceRecordsVideoOnly()
         {
             using var recorder = Create(withDevice: false);

@@ -556,6 +556,10 @@ namespace GallaVik.VideoRecorderThread
                 {
                     _eventDispatcher.DispatchEvent(new AudioVideoRecorderEventArgs(AudioVideoRecorderEventType.MuxStopped, "[MUX] Mux Completed.", sMuxedOutput));
                 }
+                else
+                {
+                    _eventDispatcher.DispatchEvent(new AudioVideoRecorderEventArgs(AudioVideoRecorderEventType.MuxError, "[MUX] Mux Failed.", sMuxedOutput));
+                }
                 
 
             }
@@ -572,7 +576,7 @@ namespace GallaVik.VideoRecorderThread
         {
             ExtCommand_MKVMerge mkvMerge = new ExtCommand_MKVMerge(_currentConfig.MUXFilePath, VideoInputName, AudioInputName, OutputMuxFileName, _logger);
 
-            // On a failed merge the inputs are kept and no MuxStopped event is raised.
+            // On a failed merge the inputs are kept and a MuxError event is raised instead of MuxStopped.
             if (!mkvMerge.ExecuteCommand())
                 return false;
 
