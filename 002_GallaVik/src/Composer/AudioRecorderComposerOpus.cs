@@ -19,7 +19,8 @@ namespace GallaVik.Composer
     {
         /// <summary>
         /// When this pipe is null, OutputFileName returns an empty string and FinishRecording and
-        /// InitialiseRecording return false.
+        /// InitialiseRecording return false. FinishRecording also returns false while no recording
+        /// was initialised.
         /// </summary>
         private IVideoRecordingPipe _outputpipe;
         private IVideoRecordingLogger _logger;
@@ -84,11 +85,21 @@ namespace GallaVik.Composer
 
         /// <summary>
         /// The buffer is cut into whole Opus frames. With 64 bytes per ms and a 20 ms target, each
-        /// frame is 1280 bytes. Bytes past the last whole frame are not encoded in this call.
+        /// frame is 1280 bytes. Bytes past the last whole frame are kept in the overflow buffer and
+        /// go in front of the next call's bytes.
         /// </summary>
         public void AddPCMSample(byte[] PCMBuffer, int PCMBufferLength)
         {
             int audioSampleLengthMs = this.CalcPCMBytesPerOpusFrameSampleMs();
+
+            if (_overflow != null && _overflow.Length > 0)
+            {
+                byte[] joinedPCMBuffer = new byte[_overflow.Length + PCMBufferLength];
+                System.Array.Copy(_overflow, joinedPCMBuffer, _overflow.Length);
+                System.Array.Copy(PCMBuffer, 0, joinedPCMBuffer, _overflow.Length, PCMBufferLength);
+                PCMBuffer = joinedPCMBuffer;
+                PCMBufferLength = joinedPCMBuffer.Length;
+            }
 
             // Calc number of output frames/samples as an integer 
             int frameEncodeCount = PCMBufferLength / audioSampleLengthMs;
@@ -110,6 +121,9 @@ namespace GallaVik.Composer
                 _oggOpusWriter.AddSingleOpusPacket(encodeBuffer, (byte)encodeLength, _audioOpusTargetFrameMs);
 
             }
+
+            _overflow = new byte[PCMBufferLength - frameEncodeCount * audioSampleLengthMs];
+            System.Array.Copy(PCMBuffer, frameEncodeCount * audioSampleLengthMs, _overflow, 0, _overflow.Length);
         }
 
         /// <summary>
@@ -141,7 +155,7 @@ namespace GallaVik.Composer
         /// </summary>
         public bool FinishRecording()
         {
-            if (_outputpipe != null)
+            if (_outputpipe != null && _oggOpusWriter != null)
             {
                 _oggOpusWriter.CloseOutput();
 
