@@ -80,6 +80,26 @@ namespace GallaVik.Tests
         }
 
         [Fact]
+        public void WavOutputKeepsTheCapturedPCM()
+        {
+            using var recorder = Create(withDevice: true);
+            IAudioVideoRecorderConfig config = Config(recorder, VideoRecordingOutputType.Y4M);
+            config.AudioOutputType = AudioRecordingOutputType.Wav;
+            recorder.StartAudioVideoRecording(config);
+            string audio = WaitFor(AudioVideoRecorderEventType.AudioRecordingStarted).OutputFileName;
+            Thread.Sleep(1500);
+            recorder.StopAudioVideoRecording();
+            Assert.Equal(audio, WaitFor(AudioVideoRecorderEventType.AudioRecordingStopped).OutputFileName);
+
+            byte[] wav = File.ReadAllBytes(audio), tone = File.ReadAllBytes(Path.Combine(_dir, "tone.wav"));
+            Assert.EndsWith(".wav", audio);
+            Assert.Equal(tone.Take(4).Concat(tone.Skip(8).Take(32)), wav.Take(4).Concat(wav.Skip(8).Take(32)));
+            Assert.Equal((wav.Length - 8, wav.Length - 44), (BitConverter.ToInt32(wav, 4), BitConverter.ToInt32(wav, 40)));
+            Assert.True(wav.Length - 44 >= 64000);
+            Assert.Equal(tone.Skip(44).Take(wav.Length - 44), wav.Skip(44));
+        }
+
+        [Fact]
         public void WithoutACaptureDeviceRecordsVideoOnly()
         {
             using var recorder = Create(withDevice: false);

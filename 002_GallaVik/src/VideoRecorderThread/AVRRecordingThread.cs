@@ -418,9 +418,12 @@ namespace GallaVik.VideoRecorderThread
                                 _eventDispatcher.DispatchEvent(new AudioVideoRecorderEventArgs(AudioVideoRecorderEventType.AudioRecordingError, "Error Occured Starting Audio Recording - cannot create audio capture sessions " + _audiosession.CaptureError.ToString(), sAudioOutput));
                             }
 
-                            // 20 is passed as a fixed value to the Opus composer, whatever the
-                            // configured output type.
-                            _audioRecordingComposer = new AudioRecorderComposerOpus(pipeAudio, _currentConfig.AudioSampleRateKhz, _currentConfig.AudioChannels, _currentConfig.AudioBitsPerSample, 20, _logger);
+                            // Wave output keeps the PCM samples; Ogg Opus encodes them in fixed
+                            // 20 ms frames.
+                            if (_currentConfig.AudioOutputType == AudioRecordingOutputType.Wav)
+                                _audioRecordingComposer = new AudioRecorderComposerWav(pipeAudio, _currentConfig.AudioSampleRateKhz, _currentConfig.AudioChannels, _currentConfig.AudioBitsPerSample, _logger);
+                            else
+                                _audioRecordingComposer = new AudioRecorderComposerOpus(pipeAudio, _currentConfig.AudioSampleRateKhz, _currentConfig.AudioChannels, _currentConfig.AudioBitsPerSample, 20, _logger);
 
                             IAudioCaptureConfig config = _audioManager.AudioDriver.CreateAudioCaptureConfig();
                             config.CaptureDefaultOutput = _currentConfig.AudioCaptureDefaultOutput;
