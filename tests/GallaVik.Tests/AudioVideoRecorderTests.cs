@@ -118,6 +118,20 @@ namespace GallaVik.Tests
         }
 
         [Fact]
+        public void CapturesAtTheConfiguredFrameRate()
+        {
+            using var recorder = Create(withDevice: false);
+            recorder.StartAudioVideoRecording(new CallerAudioVideoConfig { AudioVideoOutputDirectory = _dir });
+            string video = WaitFor(AudioVideoRecorderEventType.VideoRecordingStarted).OutputFileName;
+            Thread.Sleep(2500);
+            recorder.StopAudioVideoRecording();
+            WaitFor(AudioVideoRecorderEventType.VideoRecordingStopped);
+
+            Assert.Equal("YUV4MPEG2 W64 H48 F10:1 Ip A1:1 C444", File.ReadLines(video).First());
+            Assert.InRange(_capture.Frames.Count, 10, 26);
+        }
+
+        [Fact]
         public void StartsANewFileWhenTheCaptureSizeChanges()
         {
             using var recorder = Create(withDevice: false);

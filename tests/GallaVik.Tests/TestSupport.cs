@@ -67,6 +67,45 @@ namespace GallaVik.Tests
         }
     }
 
+    /// <summary>
+    /// A caller's own configurations, which are not held to one frame a second.
+    /// </summary>
+    public record CallerVideoConfig : IVideoRecorderConfig
+    {
+        public string VPXFilePath { get; set; }
+        public int FrameScaling { get; set; } = 1;
+        public string VideoOutputDirectory { get; set; }
+        public string VideoOutputPrefix { get; set; } = "rec";
+        public int TargetFrameRate { get; set; } = 10;
+        public VideoRecordingOutputType VideoOutputType { get; set; } = VideoRecordingOutputType.Y4M;
+        public RecordingFileCreationMode RecordingFileCreationMode { get; set; }
+        public TimeSpan RecordingFileCreationDuration { get; set; } = TimeSpan.FromMinutes(1);
+        public bool EnableDebugMode { get; set; }
+        public IVideoRecorderConfig Duplicate() => this with { };
+    }
+
+    public record CallerAudioVideoConfig : IAudioVideoRecorderConfig
+    {
+        public string MUXFilePath { get; set; }
+        public string VPXFilePath { get; set; }
+        public int VideoFrameScaling { get; set; } = 1;
+        public string AudioVideoOutputDirectory { get; set; }
+        public string AudioVideoOutputPrefix { get; set; } = "av";
+        public int VideoTargetFrameRate { get; set; } = 10;
+        public VideoRecordingOutputType VideoOutputType { get; set; } = VideoRecordingOutputType.Y4M;
+        public AudioRecordingOutputType AudioOutputType { get; set; }
+        public RecordingFileCreationMode RecordingFileCreationMode { get; set; }
+        public TimeSpan RecordingFileCreationDuration { get; set; } = TimeSpan.FromMinutes(1);
+        public bool EnableDebugMode { get; set; }
+        public int AudioSampleRateKhz { get; set; }
+        public int AudioChannels { get; set; }
+        public int AudioBitsPerSample { get; set; }
+        public bool AudioCaptureDefaultInput { get; set; }
+        public bool AudioCaptureDefaultOutput { get; set; }
+        public bool DeleteMuxInputFiles { get; set; }
+        public IAudioVideoRecorderConfig Duplicate() => this with { };
+    }
+
     public record OggPage(byte HeaderType, long Granule, int Serial, int Sequence, bool CrcOk, List<byte[]> Packets);
 
     public static class TestFiles

@@ -74,6 +74,17 @@ namespace GallaVik.Tests
         }
 
         [Fact]
+        public void CapturesAtTheConfiguredFrameRate()
+        {
+            var capture = new PatternCapture();
+            using var recorder = VideoRecording.CreateVideoRecorder(capture, null);
+            var (started, _) = Record(recorder, new CallerVideoConfig { VideoOutputDirectory = TestFiles.NewFolder() }, 2500);
+
+            Assert.Equal("YUV4MPEG2 W64 H48 F10:1 Ip A1:1 C444", File.ReadLines(started.OutputFileName).First());
+            Assert.InRange(capture.Frames.Count, 10, 26);
+        }
+
+        [Fact]
         public void RecordsWebmThroughVpxenc()
         {
             string dir = TestFiles.NewFolder();

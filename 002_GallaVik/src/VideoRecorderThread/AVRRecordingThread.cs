@@ -310,6 +310,7 @@ namespace GallaVik.VideoRecorderThread
                 // Holds the frame interval in milliseconds rather than a rate; example: 1000 / 25
                 // = 40. A target rate of zero throws here.
                 FramesPerSecond = 1000 / _currentConfig.VideoTargetFrameRate;
+                _ThreadFPSTimeOut = FramesPerSecond;
                 _logger.Info("Enter >> StartNewStream:VideoRecording");
                 try
                 {

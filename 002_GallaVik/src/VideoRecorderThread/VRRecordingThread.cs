@@ -83,7 +83,7 @@ namespace GallaVik.VideoRecorderThread
             _MessageInQueueEvent = new ManualResetEvent(false);
 
             _waitHandles = new EventWaitHandle[] { _quitEvent, _MessageInQueueEvent };
-            // The capture interval is fixed at 1000 ms, one frame per second, regardless of
+            // The capture interval starts at 1000 ms; each stream start sets it from
             // TargetFrameRate.
             _ThreadFPSTimeOut = 1000;
             _recordingOn = false;
@@ -182,8 +182,9 @@ namespace GallaVik.VideoRecorderThread
                                 }
 
                                 // The capture time is subtracted from the next wait to keep the
-                                // interval steady. For example, a 300 ms capture leaves a 700 ms
-                                // wait, and anything over 1000 ms is clamped to 0.
+                                // interval steady. For example, at one frame a second, a 300 ms
+                                // capture leaves a 700 ms wait, and anything over 1000 ms is
+                                // clamped to 0.
                                 double DurationOfCaptureMS = (DateTime.Now - start).TotalMilliseconds;
                                 // Set a wait timeout so that we capture every _ThreadFPSTimeOut milliseconds
                                 WaitTimeOut = this._ThreadFPSTimeOut - (int)DurationOfCaptureMS;
@@ -274,6 +275,7 @@ namespace GallaVik.VideoRecorderThread
             if (!IsRecording)
             {
                 FramesPerSecond = 1000 / _currentConfig.TargetFrameRate;
+                _ThreadFPSTimeOut = FramesPerSecond;
 
                 this._logger.Info("Enter >> StartNewStream");
                 try
@@ -333,9 +335,8 @@ namespace GallaVik.VideoRecorderThread
                         _lastFrameWidth = _captureSource.CaptureFrameWidth;
                         _recordingStartTime = DateTime.UtcNow;
                         // The frame budget is seconds times the rate, e.g. 60 s * 25 = 1500
-                        // captures. With the 1000 ms tick, that takes 1500 s rather than 60 s. A
-                        // zero duration gives 0, which goes negative after the first capture and
-                        // makes each frame its own segment.
+                        // captures. A zero duration gives 0, which goes negative after the first
+                        // capture and makes each frame its own segment.
                         _recordingFrameToCapture = ((int)_currentConfig.RecordingFileCreationDuration.TotalSeconds) * _currentConfig.TargetFrameRate;
                         _recordingOn = true;
 
