@@ -71,7 +71,8 @@ namespace GallaVik.Pipes
 
         /// <summary>
         /// Closing stdin is what signals end of input to the encoder; WaitForExit then blocks until
-        /// the file is finished. _isOpen is cleared even when this throws.
+        /// the file is finished. _isOpen is cleared and the process released even when this fails,
+        /// which returns false.
         /// </summary>
         public bool ClosePipe()
         {
@@ -84,11 +85,11 @@ namespace GallaVik.Pipes
                         _childProcess.StandardInput.Flush();
                         _childProcess.StandardInput.Close();
                         _childProcess.WaitForExit();
-                        _childProcess.Dispose();
-                        _childProcess = null;
                     }
                     finally
                     {
+                        _childProcess.Dispose();
+                        _childProcess = null;
                         _isOpen = false;
                     }
                     return true;
@@ -96,6 +97,7 @@ namespace GallaVik.Pipes
                 catch (Exception E)
                 {
                     _logger.Error("PIPE(VPXENC): Error closing stream", E);
+                    return false;
                 }
             }
             return true;

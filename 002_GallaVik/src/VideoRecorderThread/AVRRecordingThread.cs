@@ -299,10 +299,10 @@ namespace GallaVik.VideoRecorderThread
         {
             // A pending configuration takes effect only at a stream start, never in the middle of
             // a file.
-            if (_newConfig != null)
+            IAudioVideoRecorderConfig newConfig = Interlocked.Exchange(ref _newConfig, null);
+            if (newConfig != null)
             {
-                _currentConfig = _newConfig;
-                _newConfig = null;
+                _currentConfig = newConfig;
             }
 
             if (!IsVideoRecording)

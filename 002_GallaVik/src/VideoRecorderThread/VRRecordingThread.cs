@@ -266,10 +266,10 @@ namespace GallaVik.VideoRecorderThread
         /// </summary>
         public void StartNewStream()
         {
-            if (_newConfig != null)
+            IVideoRecorderConfig newConfig = Interlocked.Exchange(ref _newConfig, null);
+            if (newConfig != null)
             {
-                _currentConfig = _newConfig;
-                _newConfig = null;
+                _currentConfig = newConfig;
             }
 
             if (!IsRecording)

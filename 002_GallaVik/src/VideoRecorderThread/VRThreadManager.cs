@@ -128,6 +128,9 @@ namespace GallaVik.VideoRecorderThread
                 if (disposing)
                 {
                     StopThread();
+                    _InitDoneEvent.Dispose();
+                    _ShutDownDoneEvent.Dispose();
+                    _QuitEvent.Dispose();
                 }
                 disposedValue = true;
             }
