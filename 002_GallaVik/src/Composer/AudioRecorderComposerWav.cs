@@ -60,7 +60,7 @@ namespace GallaVik.Composer
         /// </summary>
         public bool FinishRecording()
         {
-            if (_outputpipe != null && _outputStream != null)
+            if (_outputStream != null)
             {
                 _outputStream.Seek(0, SeekOrigin.Begin);
                 WriteHeader();
