@@ -77,7 +77,7 @@ namespace GallaVik.VideoRecorderThread
 
         public int FrameHeight { get; set; }
 
-        public int FramesPerSecond { get; set; }
+        public int FrameIntervalMs { get; set; }
 
         public string OutputDirectory { get; set; }
 
@@ -307,10 +307,10 @@ namespace GallaVik.VideoRecorderThread
 
             if (!IsVideoRecording)
             {
-                // Holds the frame interval in milliseconds rather than a rate; example: 1000 / 25
+                // The frame interval in milliseconds; example: 1000 / 25
                 // = 40. A target rate of zero throws here.
-                FramesPerSecond = 1000 / _currentConfig.VideoTargetFrameRate;
-                _ThreadFPSTimeOut = FramesPerSecond;
+                FrameIntervalMs = 1000 / _currentConfig.VideoTargetFrameRate;
+                _ThreadFPSTimeOut = FrameIntervalMs;
                 _logger.Info("Enter >> StartNewStream:VideoRecording");
                 try
                 {

@@ -52,9 +52,9 @@ namespace GallaVik.VideoRecorderThread
         public int FrameWidth { get; set; }
         public int FrameHeight { get; set; }
         /// <summary>
-        /// Holds the milliseconds per frame, e.g. 1000 / 25 = 40, despite its name.
+        /// Milliseconds per frame, e.g. 1000 / 25 = 40.
         /// </summary>
-        public int FramesPerSecond { get; set; }
+        public int FrameIntervalMs { get; set; }
         public string OutputDirectory { get; set; }
         public string OutputFileNameSuffix { get; set; }
 
@@ -274,8 +274,8 @@ namespace GallaVik.VideoRecorderThread
 
             if (!IsRecording)
             {
-                FramesPerSecond = 1000 / _currentConfig.TargetFrameRate;
-                _ThreadFPSTimeOut = FramesPerSecond;
+                FrameIntervalMs = 1000 / _currentConfig.TargetFrameRate;
+                _ThreadFPSTimeOut = FrameIntervalMs;
 
                 this._logger.Info("Enter >> StartNewStream");
                 try
