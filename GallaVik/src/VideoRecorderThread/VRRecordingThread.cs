@@ -134,15 +134,15 @@ namespace GallaVik.VideoRecorderThread
                 // Wait for quit event (or timeout)
 
                 Int32 WaitTimeOut = _ThreadFPSTimeOut;
-                int SignaledThreadIndex;
+                int SignaledEventIndex;
 
                 do
                 {
                     // Wait for event in event array or timeout
-                    SignaledThreadIndex = WaitHandle.WaitAny(_waitHandles, WaitTimeOut);
+                    SignaledEventIndex = WaitHandle.WaitAny(_waitHandles, WaitTimeOut);
                     // Frames are taken only on timeouts; a message wakes the loop without
                     // capturing.
-                    if (SignaledThreadIndex == (WaitHandle.WaitTimeout))
+                    if (SignaledEventIndex == (WaitHandle.WaitTimeout))
                     {
                         #region Timer-triggered screen capture
 
@@ -207,7 +207,7 @@ namespace GallaVik.VideoRecorderThread
                         }
 
                     }
-                    else if (SignaledThreadIndex == MESSAGEEVENT)
+                    else if (SignaledEventIndex == MESSAGEEVENT)
                     {
                         #region Thread Message Receive
                         // The event is manual-reset and one message is handled per wake-up. It is
@@ -232,7 +232,7 @@ namespace GallaVik.VideoRecorderThread
                         }
                         #endregion
                     }
-                } while (SignaledThreadIndex != QUITEVENT);
+                } while (SignaledEventIndex != QUITEVENT);
 
                 try
                 {
@@ -284,7 +284,7 @@ namespace GallaVik.VideoRecorderThread
 
                     IVideoRecordingPipe pipe;
 
-                    string VPXOutputFileName = "";
+                    string VideoOutputFileName = "";
                     if (_currentConfig.VideoOutputType == VideoRecordingOutputType.webm)
                     {
                         // WEBM Stream - encoded by the external VPX encoder process
@@ -294,27 +294,27 @@ namespace GallaVik.VideoRecorderThread
                         {
                             // The name has one-second resolution, so restarts within the same
                             // second produce the same name.
-                            VPXOutputFileName = _currentConfig.VideoOutputDirectory + "\\" + _currentConfig.VideoOutputPrefix + "_" + DateTime.Now.ToString("yyyyMMdd_HHmmss") + ".webm";
+                            VideoOutputFileName = _currentConfig.VideoOutputDirectory + "\\" + _currentConfig.VideoOutputPrefix + "_" + DateTime.Now.ToString("yyyyMMdd_HHmmss") + ".webm";
                         }
                         else if (System.Runtime.InteropServices.RuntimeInformation.IsOSPlatform(System.Runtime.InteropServices.OSPlatform.Linux) || System.Runtime.InteropServices.RuntimeInformation.IsOSPlatform(System.Runtime.InteropServices.OSPlatform.OSX))
                         {
-                            VPXOutputFileName = _currentConfig.VideoOutputDirectory + "/" + _currentConfig.VideoOutputPrefix + "_" + DateTime.Now.ToString("yyyyMMdd_HHmmss") + ".webm";
+                            VideoOutputFileName = _currentConfig.VideoOutputDirectory + "/" + _currentConfig.VideoOutputPrefix + "_" + DateTime.Now.ToString("yyyyMMdd_HHmmss") + ".webm";
                         }
 
-                        pipe = new VideoRecordingPipe_VPXENC(_currentConfig.VPXFilePath, VPXOutputFileName, _logger);
+                        pipe = new VideoRecordingPipe_VPXENC(_currentConfig.VPXFilePath, VideoOutputFileName, _logger);
                     }
                     else
                     {
                         // YCbCr format - not a recognised format for multi-media players - can be used as a supplied for encoding pipes 
                         if (System.Runtime.InteropServices.RuntimeInformation.IsOSPlatform(System.Runtime.InteropServices.OSPlatform.Windows))
                         {
-                            VPXOutputFileName = _currentConfig.VideoOutputDirectory + "\\" + _currentConfig.VideoOutputPrefix + "_" + DateTime.Now.ToString("yyyyMMdd_HHmmss") + ".y4m";
+                            VideoOutputFileName = _currentConfig.VideoOutputDirectory + "\\" + _currentConfig.VideoOutputPrefix + "_" + DateTime.Now.ToString("yyyyMMdd_HHmmss") + ".y4m";
                         }
                         else if (System.Runtime.InteropServices.RuntimeInformation.IsOSPlatform(System.Runtime.InteropServices.OSPlatform.Linux) || System.Runtime.InteropServices.RuntimeInformation.IsOSPlatform(System.Runtime.InteropServices.OSPlatform.OSX))
                         {
-                            VPXOutputFileName = _currentConfig.VideoOutputDirectory + "/" + _currentConfig.VideoOutputPrefix + "_" + DateTime.Now.ToString("yyyyMMdd_HHmmss") + ".y4m";
+                            VideoOutputFileName = _currentConfig.VideoOutputDirectory + "/" + _currentConfig.VideoOutputPrefix + "_" + DateTime.Now.ToString("yyyyMMdd_HHmmss") + ".y4m";
                         }
-                        pipe = new VideoRecordingPipe_FileStream(VPXOutputFileName, _logger);
+                        pipe = new VideoRecordingPipe_FileStream(VideoOutputFileName, _logger);
                     }
 
 
@@ -327,7 +327,7 @@ namespace GallaVik.VideoRecorderThread
                         Y4M = null;
                         pipe = null;
 
-                        _eventDispatcher.DispatchEvent(new VideoRecorderEventArgs(VideoRecorderEventType.VideoRecordingError, "Error Occured Starting Recording - underlying stream failed to initialse", VPXOutputFileName));
+                        _eventDispatcher.DispatchEvent(new VideoRecorderEventArgs(VideoRecorderEventType.VideoRecordingError, "Error Occured Starting Recording - underlying stream failed to initialse", VideoOutputFileName));
                     }
                     else
                     {
@@ -340,7 +340,7 @@ namespace GallaVik.VideoRecorderThread
                         _recordingFrameToCapture = ((int)_currentConfig.RecordingFileCreationDuration.TotalSeconds) * _currentConfig.TargetFrameRate;
                         _recordingOn = true;
 
-                        _eventDispatcher.DispatchEvent(new VideoRecorderEventArgs(VideoRecorderEventType.VideoRecordingStarted, "[VIDEO] Recording Started.", VPXOutputFileName));
+                        _eventDispatcher.DispatchEvent(new VideoRecorderEventArgs(VideoRecorderEventType.VideoRecordingStarted, "[VIDEO] Recording Started.", VideoOutputFileName));
                     }
                 }
                 catch (Exception E)

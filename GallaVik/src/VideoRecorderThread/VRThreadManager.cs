@@ -211,10 +211,10 @@ namespace GallaVik.VideoRecorderThread
         /// </summary>
         public void DispatchEvent(VideoRecorderEventArgs Args)
         {
-            Delegate[] _subscribers = this.VideoRecorderEvents?.GetInvocationList();
-            if (_subscribers != null)
+            Delegate[] subscribers = this.VideoRecorderEvents?.GetInvocationList();
+            if (subscribers != null)
             {
-                foreach (VideoRecorderEventHandler receiver in _subscribers)
+                foreach (VideoRecorderEventHandler receiver in subscribers)
                 {
                     WaitCallback callBack = x =>
                     {
