@@ -90,7 +90,7 @@ namespace GallaVik.Composer
         /// </summary>
         public void AddPCMSample(byte[] PCMBuffer, int PCMBufferLength)
         {
-            int audioSampleLengthMs = this.CalcPCMBytesPerOpusFrameSampleMs();
+            int bytesPerOpusFrame = this.CalcPCMBytesPerOpusFrame();
 
             if (_overflow != null && _overflow.Length > 0)
             {
@@ -102,28 +102,28 @@ namespace GallaVik.Composer
             }
 
             // Calc number of output frames/samples as an integer 
-            int frameEncodeCount = PCMBufferLength / audioSampleLengthMs;
+            int frameEncodeCount = PCMBufferLength / bytesPerOpusFrame;
 
             // Encode whole buffer of samples in target frame sized chunks 
-            byte[] workingPCMBuffer = new byte[audioSampleLengthMs];
+            byte[] workingPCMBuffer = new byte[bytesPerOpusFrame];
             // Each encoded packet goes into a buffer of OpusPacketMaxLength bytes, and the encoder
             // is told that limit.
             byte[] encodeBuffer = new byte[OpusPacketMaxLength];
 
-            for (int sample = 0; sample < frameEncodeCount; sample++)
+            for (int frame = 0; frame < frameEncodeCount; frame++)
             {
                 // Copy bytes into buffer
-                System.Array.Copy(PCMBuffer, sample * audioSampleLengthMs, workingPCMBuffer, 0, audioSampleLengthMs);
+                System.Array.Copy(PCMBuffer, frame * bytesPerOpusFrame, workingPCMBuffer, 0, bytesPerOpusFrame);
                 // Encode the bytes 
-                int encodeLength = _opusEncoder.Encode(workingPCMBuffer, audioSampleLengthMs, encodeBuffer, OpusPacketMaxLength);
+                int encodeLength = _opusEncoder.Encode(workingPCMBuffer, bytesPerOpusFrame, encodeBuffer, OpusPacketMaxLength);
 
                 // InitialiseRecording must have run first, because it creates _oggOpusWriter.
                 _oggOpusWriter.AddSingleOpusPacket(encodeBuffer, (byte)encodeLength, _audioOpusTargetFrameMs);
 
             }
 
-            _overflow = new byte[PCMBufferLength - frameEncodeCount * audioSampleLengthMs];
-            System.Array.Copy(PCMBuffer, frameEncodeCount * audioSampleLengthMs, _overflow, 0, _overflow.Length);
+            _overflow = new byte[PCMBufferLength - frameEncodeCount * bytesPerOpusFrame];
+            System.Array.Copy(PCMBuffer, frameEncodeCount * bytesPerOpusFrame, _overflow, 0, _overflow.Length);
         }
 
         /// <summary>
@@ -143,7 +143,7 @@ namespace GallaVik.Composer
         /// <summary>
         /// Bytes for one Opus frame. For example, 64 bytes per ms times 20 ms gives 1280 bytes.
         /// </summary>
-        private int CalcPCMBytesPerOpusFrameSampleMs()
+        private int CalcPCMBytesPerOpusFrame()
         {
             return CalcInputBytesPerMs() * _audioOpusTargetFrameMs;
         }
