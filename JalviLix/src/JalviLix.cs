@@ -61,7 +61,7 @@ namespace JalviLix
 
         public bool Initialise(IAudioRecorderLogger logger)
         {
-            ((AudioLoggerProxy)(_logger)).Logger = logger;
+            ((AudioLoggerProxy)_logger).Logger = logger;
 
             // Initialisation runs at most once successfully; after a failure, each later call
             // retries the load.
@@ -127,7 +127,7 @@ namespace JalviLix
                     // LoadFile needs an absolute path; the base directory makes it one. Any load
                     // failure throws and is caught below, so the method returns false rather than
                     // propagating.
-                    System.Reflection.Assembly asm = Assembly.LoadFile(sAudioDriverPath);
+                    Assembly asm = Assembly.LoadFile(sAudioDriverPath);
                     if (asm != null)
                     {
                         // The type name is fixed to the Windows namespace on every platform, so a

@@ -55,7 +55,7 @@ namespace GallaVik.ExternalCommands
 
             p.StartInfo.UseShellExecute = false;
             p.StartInfo.RedirectStandardInput = false;
-            if (Logger != null && (Logger is VideoRecorderLogWrapper && ((VideoRecorderLogWrapper)Logger).EnableDebugMode))
+            if (Logger is VideoRecorderLogWrapper logWrapper && logWrapper.EnableDebugMode)
             {
                 p.StartInfo.CreateNoWindow = false;
             }

@@ -59,7 +59,7 @@ namespace GallaVik.Pipes
         /// </summary>
         public string GetVPXEncArgs()
         {
-            if (_logger != null && (_logger is VideoRecorderLogWrapper && ((VideoRecorderLogWrapper)_logger).EnableDebugMode))
+            if (_logger is VideoRecorderLogWrapper logWrapper && logWrapper.EnableDebugMode)
             {
                 return String.Format("- -o \"{0}\" --debug --threads=8 --rt -v --profile=1 --codec=vp8 --webm --target-bitrate=64 --kf-max-dist=2", CommandLineArgument.Escape(OutputFileName));
             }
@@ -123,7 +123,7 @@ namespace GallaVik.Pipes
                 p.StartInfo.UseShellExecute = false;
                 p.StartInfo.RedirectStandardInput = true;
                 // In debug mode the encoder's console window is shown.
-                if (_logger != null && (_logger is VideoRecorderLogWrapper && ((VideoRecorderLogWrapper)_logger).EnableDebugMode))
+                if (_logger is VideoRecorderLogWrapper logWrapper && logWrapper.EnableDebugMode)
                 {
                     p.StartInfo.CreateNoWindow = false;
                 }

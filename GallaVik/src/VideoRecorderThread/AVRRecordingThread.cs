@@ -210,7 +210,7 @@ namespace GallaVik.VideoRecorderThread
                                 nCapTime = (DateTime.Now - t).TotalMilliseconds;
                                 // Example: 1000 ms base and a 120 ms capture give an 880 ms wait,
                                 // clamped to zero when capture overruns.
-                                nTimeOut = _ThreadFPSTimeOut - (int)(nCapTime);
+                                nTimeOut = _ThreadFPSTimeOut - (int)nCapTime;
 
                                 if (nTimeOut < 0)
                                     nTimeOut = 0;

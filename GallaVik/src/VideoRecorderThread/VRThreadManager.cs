@@ -80,8 +80,7 @@ namespace GallaVik.VideoRecorderThread
                 _threadWrapper = new Thread(new ThreadStart(_ScreenRecordingThread.Run));
                 _threadWrapper.Start();
                 
-                WaitHandle[] waitHandles = new WaitHandle[] { _InitDoneEvent };
-                WaitHandle.WaitAll(waitHandles,  5000);
+                WaitHandle.WaitAll(new WaitHandle[] { _InitDoneEvent }, 5000);
 
                 _status = CaptureThreadStatus.Started;
                 return true;
@@ -105,9 +104,7 @@ namespace GallaVik.VideoRecorderThread
                 if (_ScreenRecordingThread != null)
                 {
                     _QuitEvent.Set();
-                    WaitHandle[] waitHandles = new WaitHandle[] { _ShutDownDoneEvent };
-
-                    WaitHandle.WaitAll(waitHandles);
+                    WaitHandle.WaitAll(new WaitHandle[] { _ShutDownDoneEvent });
 
                     _threadWrapper = null;
                     _ScreenRecordingThread = null;
@@ -163,9 +160,9 @@ namespace GallaVik.VideoRecorderThread
             {
                 // The debug flag is applied to the shared logger right away, affecting the thread
                 // even before the new config is used.
-                if (this._logger is VideoRecorderLogWrapper)
+                if (this._logger is VideoRecorderLogWrapper logWrapper)
                 {
-                    ((VideoRecorderLogWrapper)_logger).EnableDebugMode = configuration.EnableDebugMode;
+                    logWrapper.EnableDebugMode = configuration.EnableDebugMode;
                 }
                 this._ScreenRecordingThread.UpdateConfiguration(configuration);
                 this._ScreenRecordingThread.PostMessage(VRRecordingThread.MSG_STARTRECORDING);
