@@ -13,8 +13,7 @@ namespace GallaVik.Interfaces
         string MUXFilePath { get; set; }
 
         /// <summary>
-        /// /// Path to the VPCEncoder.exe file - really only necessary if debugging encoder issues OR for output to VPCDECOder.exe 
-        /// We generally use an embedded codec 
+        /// Path to the vpxenc executable, which encodes the WebM output (VideoOutputType webm).
         /// </summary>
         string VPXFilePath { get; set; }
 
