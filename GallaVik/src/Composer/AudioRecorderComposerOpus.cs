@@ -132,12 +132,12 @@ namespace GallaVik.Composer
         /// </summary>
         private int CalcInputBytesPerMs()
         {
-            return ((_audioInputSampleRate / 1000) * (_audioInputSampleBits / 8)) * _audioInputChannels;
+            return ((_audioInputSampleRate / 1000) * _audioBytesPerSample) * _audioInputChannels;
         }
 
         private int CalcSampleLengthMs(int PCMBufferLength)
         {
-            return PCMBufferLength / (((_audioInputSampleRate / 1000) * (_audioInputSampleBits / 8)) * _audioInputChannels);
+            return PCMBufferLength / (((_audioInputSampleRate / 1000) * _audioBytesPerSample) * _audioInputChannels);
         }
 
         /// <summary>
